@@ -43,6 +43,18 @@ namespace WorkCardDemo
         public TInputPort InputPort { get; private set; }
         public TOutputPort OutputPort { get; private set; }
 
+        private void HandleMessage(KeyValuePair<TKey, object> message)
+        {
+            TMessageFilter messageFilter;
+
+            lock (_messageFilters)
+            {
+                messageFilter = GetMessageFilter(message.Key);
+            }
+
+            messageFilter.InputPort.PostUnknownType(message.Value);
+        }
+
         private TMessageFilter GetMessageFilter(TKey key)
         {
             TMessageFilter messageFilter;
