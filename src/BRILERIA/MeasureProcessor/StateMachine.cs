@@ -63,6 +63,8 @@ namespace BRILERIA
 
         public void Init(SLMResetState SLMResetResult)
         {
+            MyWorkPoint = StateMachineState.Processing;
+            MyCurrentStepIndex = 0;
             MySLMResetResult = SLMResetResult;
             MySLMResetResult.ResetStatus = SLMResetState.SLMResetStatus.InProcess;
             MySLMResetResult.ResetStartTime = DateTime.Now;
@@ -302,7 +304,7 @@ namespace BRILERIA
                             MySLMResetResult.HasResult = false;
                             MySLMResetResult.FailReason = SLMResetState.SLMResetFailReason.TimeOut;
                             MySLMResetResult.ResetEndTime = DateTime.Now;
-                            MySLMResetResult.ResetStatus = SLMResetState.SLMResetStatus.Succeed;
+                            MySLMResetResult.ResetStatus = SLMResetState.SLMResetStatus.Failed;
                             MyWorkPoint = StateMachineState.Finished;
                         }
                         return true;
