@@ -30,17 +30,17 @@ namespace WorkCardDemo
 
     public class WrongPinMessage : WorkCardSwipeMessageBase
     {
-        public string _door { get; private set; }
+        public string Door { get; private set; }
 
         public WrongPinMessage(string name, string door)
             : base(name)
         {
-            _door = door;
+            Door = door;
         }
 
         public override string ToString()
         {
-            return string.Format("PIN Failure {0} @ {1}", base.ToString(), _door);
+            return string.Format("PIN Failure {0} @ {1}", base.ToString(), Door);
         }
     }
 }
