@@ -13,7 +13,7 @@ namespace WorkCardDemo
         
         private readonly int _failurePercentage;
 
-        private readonly int _MessagesPerSecond;
+        private readonly int _messagesPerSecond;
         [ThreadStatic]
         private static Random _randomGenerator;
 
@@ -31,12 +31,12 @@ namespace WorkCardDemo
             }
         }
 
-        public WorkerMockSource(string name,  int failurePercentage, int MessagesPerSecond)
+        public WorkerMockSource(string name,  int failurePercentage, int messagesPerSecond)
         {
             _name = name;
             
             _failurePercentage = failurePercentage;
-            _MessagesPerSecond = MessagesPerSecond;
+            _messagesPerSecond = messagesPerSecond;
             _timeoutPort = new Port<DateTime>();
         }
 
@@ -52,7 +52,7 @@ namespace WorkCardDemo
 
         public void Start()
         {
-            TimeSpan duration = TimeSpan.FromTicks((long)(1000*10000d/_MessagesPerSecond));
+            TimeSpan duration = TimeSpan.FromTicks((long)(1000*10000d/_messagesPerSecond));
             _dispatcherQueue.EnqueueTimer(duration, _timeoutPort);
         }
 
