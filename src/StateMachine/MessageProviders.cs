@@ -52,7 +52,7 @@ namespace WorkCardDemo
 
         public void Start()
         {
-            TimeSpan duration = TimeSpan.FromTicks((long)(1000*10000d/_messagesPerSecond));
+            TimeSpan duration = TimeSpan.FromTicks((long)((double)TimeSpan.TicksPerSecond/_messagesPerSecond));
             _dispatcherQueue.EnqueueTimer(duration, _timeoutPort);
         }
 
