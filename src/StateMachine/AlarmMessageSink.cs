@@ -28,7 +28,7 @@ namespace WorkCardDemo
 
     public class OpenAlarm
     {
-        private static int nextAlarmIdSingleton;
+        private static int _nextAlarmId;
         private readonly string _worker;
 
         public int Id { get; private set; }
@@ -36,7 +36,7 @@ namespace WorkCardDemo
         public AlarmSeverity Severity { get; private set; }
 
         public OpenAlarm(string worker, AlarmSeverity severity)
-            : this(worker, severity, Interlocked.Increment(ref nextAlarmIdSingleton))
+            : this(worker, severity, Interlocked.Increment(ref _nextAlarmId))
         {
 
         }
