@@ -49,8 +49,8 @@ namespace WorkCardDemo
             // waiting for all workers to finish.
             using (var dispatcher = new Dispatcher(0, "CCR Threads"))
             {
-                var dd = new DispatcherQueue("Pipeline DispatcherQueue", dispatcher);
-                pipeline.Start(dd);
+                var dispatcherQueue = new DispatcherQueue("Pipeline DispatcherQueue", dispatcher);
+                pipeline.Start(dispatcherQueue);
 
                 Console.WriteLine("Press any key to exit");
                 Console.ReadKey();
